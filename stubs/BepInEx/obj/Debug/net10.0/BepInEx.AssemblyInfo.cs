@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("BepInEx")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+df84e0123ee13022769c38965663a575637db8b5")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ef7760f8618e2f04069855c72483c387645de0d3")]
 [assembly: System.Reflection.AssemblyProductAttribute("BepInEx")]
 [assembly: System.Reflection.AssemblyTitleAttribute("BepInEx")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
