@@ -89,7 +89,7 @@ namespace ValheimPlayerScaling
         private void OnDestroy()
         {
              // This removes only this mod's Harmony ID. It is null on a dedicated server.
-             Harmony?.UnpatchSelf();
+             Harmony?.UnpatchAll(ModGUID);
         }
     }
 }

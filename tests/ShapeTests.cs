@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimPlayerScaling.Tests
+{
+    public class ShapeTests : GameTest
+    {
+        private static float Waist(SkinnedMeshRenderer body)
+        {
+            int spine1 = Array.FindIndex(body.bones, b => b.name == "Spine1");
+            BoneWeight[] w = body.sharedMesh.boneWeights;
+            return body.sharedMesh.vertices.Where((v, i) => w[i].boneIndex0 == spine1).Max(v => Mathf.Abs(v.x));
+        }
+
+        private static SkinnedMeshRenderer Item(Player p, string name)
+            => p.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(r => r.name.StartsWith(name));
+
+        private static Vector3 Size(Component collider) => (Vector3)collider.GetType().GetField("size", Any).GetValue(collider);
+
+        private static void Shape(Player p, string data)
+        {
+            ScaleValues.SetPlayerData(p, data);
+            ScaleBody.Of(p).MarkDirty();
+            Engine.Step(1);
+        }
+
+        [Fact]
+        public void WeightAndMuscleReshapeBodyAndArmourButNotTheHelmetAndNeutralRestoresAll()
+        {
+            Load();
+            Player p = Player.SpawnLocal();
+            VisEquipment vis = p.GetComponent<VisEquipment>();
+            vis.SetChestItem("chest");
+            vis.SetHelmetItem("helmet");
+            Engine.Step(2);
+            Mesh body = vis.m_bodyModel.sharedMesh, chest = Item(p, "chest").sharedMesh, helmet = Item(p, "helmet").sharedMesh;
+            Vector3[] bodyVertices = body.vertices;
+            float waist = Waist(vis.m_bodyModel);
+            Transform arm = Bone(p, "LeftArm");
+            Vector3 armRest = arm.localPosition;
+
+            Shape(p, "1|1|1|0.5");
+            Engine.Step(2);
+
+            Assert.EndsWith("_VPS_Shape", vis.m_bodyModel.sharedMesh.name);
+            Assert.Equal(bodyVertices, body.vertices);
+            Assert.Same(vis.m_bodyModel.sharedMesh, vis.m_models[0].m_mesh);
+            Assert.True(Waist(vis.m_bodyModel) > waist * 1.2f);
+            Assert.True(Vector3.Distance(arm.localPosition, armRest) > 0.005f);
+            Assert.EndsWith("_VPS_Shape", Item(p, "chest").sharedMesh.name);
+            Assert.Same(helmet, Item(p, "helmet").sharedMesh);
+
+            Shape(p, "1|1|0|0");
+
+            Assert.Null(p.GetComponent<BodyShaper>());
+            Assert.Same(body, vis.m_bodyModel.sharedMesh);
+            Assert.Same(body, vis.m_models[0].m_mesh);
+            Assert.Same(chest, Item(p, "chest").sharedMesh);
+            Assert.Equal(armRest, arm.localPosition);
+        }
+
+        [Fact]
+        public void SlidersFanOutIntoBodyParts()
+        {
+            BodyShape fat = BodyShape.From(0.5f, 0f), mixed = BodyShape.From(-1f, 1f);
+            Assert.Equal(1.11f, fat.Hips, 4);
+            Assert.Equal(0.25f, fat.BellyOut, 4);
+            Assert.Equal(1.30f, mixed.Biceps, 4);
+            Assert.True(BodyShape.From(0f, 0f).Neutral);
+            Assert.False(BodyShape.From(0f, -0.05f).Neutral);
+            Assert.Equal(fat.Key, BodyShape.From(0.5f, 0f).Key);
+            Assert.NotEqual(fat.Key, BodyShape.From(0.5f, 0.05f).Key);
+        }
+
+        [Fact]
+        public void PlayersWithTheSameShapeShareOneDeformedMesh()
+        {
+            Load();
+            Player a = Player.SpawnLocal(), b = Player.SpawnLocal();
+            Shape(a, "1|1|0.5|0");
+            Shape(b, "1|1|0.5|0");
+
+            Assert.Same(a.GetComponent<VisEquipment>().m_bodyModel.sharedMesh, b.GetComponent<VisEquipment>().m_bodyModel.sharedMesh);
+        }
+
+        [Fact]
+        public void AMeshThatCantBeReadOrWhoseBindPosesDontMatchIsLeftWithOneWarning()
+        {
+            Load();
+            Player p = Player.SpawnLocal();
+            VisEquipment vis = p.GetComponent<VisEquipment>();
+            vis.SetChestItem("chest");
+            Engine.Step(2);
+            SkinnedMeshRenderer chest = Item(p, "chest");
+            Mesh odd = UnityEngine.Object.Instantiate(chest.sharedMesh);
+            odd.bindposes = odd.bindposes.Skip(1).ToArray();
+            chest.sharedMesh = odd;
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Shape(p, "1|1|0.5|0");
+                Shape(p, "1|1|0.6|0");
+            }
+            finally { Console.SetOut(console); }
+
+            Assert.Same(odd, chest.sharedMesh);
+            Assert.EndsWith("_VPS_Shape", vis.m_bodyModel.sharedMesh.name);
+            Assert.Single(log.ToString().Split('\n'), l => l.Contains("poses de osso"));
+
+            Player q = Player.SpawnLocal();
+            SkinnedMeshRenderer body = q.GetComponent<VisEquipment>().m_bodyModel;
+            Mesh closed = UnityEngine.Object.Instantiate(body.sharedMesh);
+            closed.UploadMeshData(true);
+            body.sharedMesh = closed;
+            Shape(q, "1|1|0.5|0");
+            Assert.Same(closed, body.sharedMesh);
+        }
+
+        [Fact]
+        public void EquipmentWhileShapedIsReshapedCapesFollowProxiesAndCollidersGrow()
+        {
+            Load();
+            Player p = Player.SpawnLocal();
+            VisEquipment vis = p.GetComponent<VisEquipment>();
+            Component[] colliders = vis.m_clothColliders.Cast<Component>().ToArray();
+            Vector3[] sizes = colliders.Select(Size).ToArray();
+            Shape(p, "1|1|1|1");
+            vis.SetChestItem("chest");
+            vis.SetShoulderItem("cape");
+            Engine.Step(3);
+
+            Assert.EndsWith("_VPS_Shape", Item(p, "chest").sharedMesh.name);
+            SkinnedMeshRenderer cape = p.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(r => r.GetComponentInParent<MagicaCloth2.MagicaCloth>(true) != null);
+            Assert.DoesNotContain("_VPS_Shape", cape.sharedMesh.name);
+            Assert.Contains(cape.bones, b => b.name.EndsWith("_VPS_Cape"));
+            var map = (Dictionary<string, Transform>)typeof(VisEquipment).GetField("m_boneMap", Any).GetValue(vis);
+            Assert.DoesNotContain(map.Values, t => t.name.EndsWith("_VPS_Cape"));
+            Assert.NotNull(MagicaCloth2.MagicaManager.OnPreSimulation);
+            Assert.All(colliders.Zip(sizes), c => Assert.True(Size(c.First).x > c.Second.x));
+
+            Shape(p, "1|1|0|0");
+            Assert.Equal(sizes, colliders.Select(Size));
+        }
+    }
+}
