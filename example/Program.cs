@@ -49,7 +49,7 @@ internal static class Program
         {
             case "height": case "weight": case "muscle":
                 Slider s = PanelPart("Row_" + Array.IndexOf(new[] { "height", "weight", "muscle" }, kv[0]) + "/Slider_" + Array.IndexOf(new[] { "height", "weight", "muscle" }, kv[0]))?.GetComponent<Slider>();
-                if (s == null) { Console.WriteLine("no " + kv[0] + " slider on screen"); return true; }
+                if (s == null || !s.gameObject.activeInHierarchy) { Console.WriteLine("  no " + kv[0] + " slider on screen"); return true; }
                 s.value = float.Parse(arg, CultureInfo.InvariantCulture);
                 return true;
             case "reset": PanelPart("ResetButton")?.GetComponent<Button>().Click(); return true;

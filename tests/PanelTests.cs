@@ -39,8 +39,14 @@ namespace ValheimPlayerScaling.Tests
 
             GameButton(pc, "Cancel").Click();
             Engine.Step(4);
-            Assert.False(panel.gameObject.activeSelf);
+            Assert.False(panel.gameObject.activeInHierarchy);
             pc.Show();
+            Engine.Step(1);
+            Assert.True(panel.gameObject.activeInHierarchy);
+            pc.enabled = false;
+            Engine.Step(4);
+            Assert.False(panel.gameObject.activeSelf);
+            pc.enabled = true;
             Engine.Step(1);
             Assert.True(panel.gameObject.activeInHierarchy);
             Assert.Same(panel, Panel(pc));

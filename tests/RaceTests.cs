@@ -14,7 +14,7 @@ namespace ValheimPlayerScaling.Tests
             Player p = Player.SpawnLocal();
             PlayerCustomizaton pc = OpenScreen(p);
             ScaleValues.SetPlayerData(p, "1|1.2|0.5|0");
-            Engine.Step(10);
+            Engine.Step(35);
 
             RaceShape race = new RaceShape(), shape = p.GetComponent<RaceBodyShape>().Shape;
             BodyShape ours = BodyShape.From(0.5f, 0f);

@@ -118,7 +118,7 @@ namespace ValheimPlayerScaling.Tests
             SkinnedMeshRenderer body = q.GetComponent<VisEquipment>().m_bodyModel;
             Mesh closed = UnityEngine.Object.Instantiate(body.sharedMesh);
             closed.UploadMeshData(true);
-            body.sharedMesh = closed;
+            body.sharedMesh = q.GetComponent<VisEquipment>().m_models[0].m_mesh = closed;
             Shape(q, "1|1|0.5|0");
             Assert.Same(closed, body.sharedMesh);
         }
