@@ -137,9 +137,9 @@ namespace ValheimPlayerScaling
             if (ui.Root.gameObject.activeSelf != bodyFrame) ui.Root.gameObject.SetActive(bodyFrame);
             if (!bodyFrame) return;
 
-            // Sliders are rewritten only on a new session or when the enabled set changes.
-            // Otherwise user drags are left alone.
-            if (fresh || ui.Layout != LayoutNow) SyncUI(ui);
+            // Sliders are rewritten only on a new session, when the enabled set changes or when the
+            // game language changes the texts. Otherwise user drags are left alone.
+            if (fresh || ui.Layout != LayoutNow || ui.Title.text != Loc.T("title")) SyncUI(ui);
             Position(ui);
         }
 

@@ -74,15 +74,10 @@ namespace ValheimPlayerScaling.Tests
 
             Localization.instance.SetLanguage("Spanish");
             Engine.Step(2);
-            Assert.Equal("Restablecer", Texts(Panel(pc).Find("ResetButton")).Single());
-            GameButton(pc, "Cancel").Click();
-            pc.Show();
-            Engine.Step(2);
             Assert.Equal(new[] { "Mi cuerpo", "Altura", "100%" }, Texts(Panel(pc)).Take(3));
+            Assert.Equal("Restablecer", Texts(Panel(pc).Find("ResetButton")).Single());
 
             Localization.instance.SetLanguage("German");
-            GameButton(pc, "Cancel").Click();
-            pc.Show();
             Engine.Step(2);
             Assert.Equal("Körper", Texts(Panel(pc))[0]);
             Assert.Equal("Standard", Texts(Panel(pc).Find("ResetButton")).Single());

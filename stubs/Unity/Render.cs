@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
 
 namespace UnityEngine
@@ -21,9 +21,6 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 center { get; set; }
         public Vector3 size { get; set; }
-        public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     // Getters hand out copies, as Unity's do; a mesh uploaded as no longer readable gives empty arrays.
@@ -37,7 +34,6 @@ namespace UnityEngine
         private bool _readable = true;
 
         public bool isReadable => _readable;
-        public int vertexCount => _vertices.Length;
         public Bounds bounds { get; set; }
 
         public Vector3[] vertices { get { return Get(_vertices); } set { _vertices = (Vector3[])value.Clone(); } }
@@ -105,10 +101,7 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Renderer : Component { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -120,7 +113,7 @@ namespace UnityEngine
         public Transform[] bones { get { return (Transform[])m_Bones.Clone(); } set { m_Bones = (Transform[])value.Clone(); } }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     // An orthographic view along its own forward axis, centred on the screen.
     public class Camera : Behaviour

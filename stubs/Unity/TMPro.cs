@@ -7,17 +7,17 @@ namespace TMPro
     // Horizontal flags in the low byte, vertical ones above, as TMP numbers them.
     public enum TextAlignmentOptions
     {
-        TopLeft = 0x101, Top = 0x102,
-        Left = 0x201, Center = 0x202, Right = 0x204,
-        MidlineLeft = 0x1001, Midline = 0x1002, MidlineRight = 0x1004
+        TopLeft = 0x101,
+        Center = 0x202,
+        MidlineLeft = 0x1001, MidlineRight = 0x1004
     }
 
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 

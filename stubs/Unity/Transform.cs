@@ -17,8 +17,6 @@ namespace UnityEngine
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
 
         public Transform parent { get { return m_Parent; } set { SetParent(value); } }
-        public int childCount => m_Children.Count;
-        public Transform GetChild(int index) => m_Children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
 
         public Transform root
@@ -63,8 +61,6 @@ namespace UnityEngine
             m_Parent.m_Children.Remove(this);
             m_Parent.m_Children.Add(this);
         }
-
-        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
 
         // A path of child names separated by '/'.
         public Transform Find(string path)
@@ -114,7 +110,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
     }
 
     // The pivot's place follows the anchors in the parent's rect, so a parent's resize moves it as Unity does.

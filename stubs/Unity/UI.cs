@@ -26,12 +26,9 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => m_PersistentCalls.Count;
         public string GetPersistentMethodName(int index) => m_PersistentCalls[index].methodName;
-        public Object GetPersistentTarget(int index) => m_PersistentCalls[index].target;
 
         public void AddPersistentListener(Object target, string methodName)
             => m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
-
-        public void RemoveAllListeners() => _calls.Clear();
 
         private protected void AddCall(Delegate call) => _calls.Add(call);
 
@@ -123,7 +120,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;

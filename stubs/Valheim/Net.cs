@@ -9,8 +9,6 @@ public class ZDO
     private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
     internal long m_owner;
 
-    public ZDO() { }
-
     internal ZDO(long owner) { m_owner = owner; }
 
     public string GetString(string name, string defaultValue = "") => m_strings.TryGetValue(name, out string v) ? v : defaultValue;

@@ -160,7 +160,7 @@ public class VisEquipment : MonoBehaviour
         m_clothBones[item] = moved;
     }
 
-    // The game's stable string hash (0 for no item).
+    // A stable string hash (0 for no item).
     private static int StableHash(string s)
     {
         if (string.IsNullOrEmpty(s)) return 0;
