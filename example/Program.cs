@@ -32,12 +32,14 @@ internal static class Program
         _screen = PlayerCustomizaton.Create(_local);
         _screen.Show();
         Engine.Step(FramesPerStep);
-        Print("start");
+        Console.WriteLine("== start");
+        Print();
         foreach (string step in steps)
         {
-            if (!Run(step)) { Console.WriteLine("unknown step '" + step + "', skipped"); continue; }
+            Console.WriteLine("== " + step);
+            if (!Run(step)) { Console.WriteLine("  unknown step, skipped"); continue; }
             Engine.Step(FramesPerStep);
-            Print(step);
+            Print();
         }
     }
 
@@ -76,9 +78,8 @@ internal static class Program
         return panel != null ? panel.Find(path) : null;
     }
 
-    private static void Print(string step)
+    private static void Print()
     {
-        Console.WriteLine("== " + step);
         Transform panel = _screen.m_rootPanel.transform.Find("ValheimPlayerScaling_Panel");
         if (panel == null) Console.WriteLine("  panel: none");
         else
@@ -87,6 +88,8 @@ internal static class Program
                 .Select(r => string.Join(" ", r.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text))));
             Console.WriteLine("  panel: " + (panel.gameObject.activeInHierarchy ? "shown" : "hidden") + " | title '" + panel.GetComponentInChildren<TMP_Text>(true).text
                 + "' | " + rows + " | button '" + panel.Find("ResetButton").GetComponentInChildren<TMP_Text>(true).text + "'");
+            Transform wood = _screen.GetComponentsInChildren<Image>(true).First(i => i.name == "WoodPanel").transform;
+            Console.WriteLine("  on screen: panel " + ScreenRect(panel) + " beside frame " + ScreenRect(wood));
         }
         Console.WriteLine("  local: data '" + (_local.m_customData.TryGetValue("ValheimPlayerScaling", out string d) ? d : "") + "'" + Body(_local));
         Console.WriteLine("  other: zdo   '" + _other.GetComponent<ZNetView>().GetZDO().GetString("ValheimPlayerScaling_Data", "") + "'" + Body(_other));
@@ -101,6 +104,14 @@ internal static class Program
             Transform node = ragdoll.GetComponent<VisEquipment>().m_bodyModel.transform.parent;
             Console.WriteLine("  ragdoll: zdo '" + ragdoll.GetComponent<ZNetView>().GetZDO().GetString("ValheimPlayerScaling_Data", "") + "' scale " + F(node.localScale.y));
         }
+    }
+
+    // On an overlay canvas world corners are screen pixels.
+    private static string ScreenRect(Transform t)
+    {
+        Vector3[] c = new Vector3[4];
+        ((RectTransform)t).GetWorldCorners(c);
+        return "x " + F(c[0].x) + ".." + F(c[2].x) + " y " + F(c[0].y) + ".." + F(c[2].y);
     }
 
     private static string Body(Player p)
