@@ -123,6 +123,55 @@ namespace ValheimPlayerScaling.Tests
             Assert.Same(closed, body.sharedMesh);
         }
 
+        // Bones the body lacks ride as extras on their nearest body ancestor; more than a quarter of them, or
+        // one with no body ancestor, leaves the piece as it is.
+        [Theory]
+        [InlineData(7, true, true)]
+        [InlineData(8, true, false)]
+        [InlineData(1, false, false)]
+        public void ExtraBonesAreFollowedOnlyWhenFewAndUnderTheBody(int extras, bool underBody, bool reshaped)
+        {
+            Load();
+            Player p = Player.SpawnLocal();
+            Engine.Step(1);
+            SkinnedMeshRenderer body = p.GetComponent<VisEquipment>().m_bodyModel;
+            SkinnedMeshRenderer r = new GameObject("strap").AddComponent<SkinnedMeshRenderer>();
+            r.transform.SetParent(body.transform.parent, false);
+            Transform[] more = Enumerable.Range(0, extras).Select(i => new GameObject("Extra" + i).transform).ToArray();
+            foreach (Transform t in more) t.SetParent(underBody ? Bone(p, "Spine2") : null, false);
+            Mesh mesh = UnityEngine.Object.Instantiate(body.sharedMesh);
+            mesh.bindposes = mesh.bindposes.Concat(more.Select(t => t.worldToLocalMatrix * r.transform.localToWorldMatrix)).ToArray();
+            r.bones = body.bones.Concat(more).ToArray();
+            r.sharedMesh = mesh;
+            Shape(p, "1|1|0.5|0");
+
+            Assert.Equal(reshaped, r.sharedMesh != mesh);
+        }
+
+        [Fact]
+        public void BoneMapIsRestoredEvenWhenSetupClothThrows()
+        {
+            Load();
+            Player p = Player.SpawnLocal();
+            VisEquipment vis = p.GetComponent<VisEquipment>();
+            Shape(p, "1|1|1|0");
+            HarmonyLib.Harmony h = new HarmonyLib.Harmony("tests.throwing");
+            h.Patch(typeof(VisEquipment).GetMethod("SetupCloth", Any),
+                new HarmonyLib.HarmonyMethod(typeof(ShapeTests).GetMethod(nameof(Throw), Any)) { priority = HarmonyLib.Priority.Last });
+            try
+            {
+                vis.SetShoulderItem("cape");
+                Engine.Step(1);
+            }
+            finally { h.UnpatchAll("tests.throwing"); }
+
+            var map = (Dictionary<string, Transform>)typeof(VisEquipment).GetField("m_boneMap", Any).GetValue(vis);
+            Assert.All(map, kv => Assert.Equal(kv.Key, kv.Value.name));
+        }
+
+        // Runs after the plugin's prefix has swapped the bone map in.
+        private static void Throw() => throw new InvalidOperationException("cloth setup failed");
+
         [Fact]
         public void EquipmentWhileShapedIsReshapedCapesFollowProxiesAndCollidersGrow()
         {
