@@ -50,11 +50,12 @@ internal static class Program
         switch (kv[0])
         {
             case "height": case "weight": case "muscle":
-                Slider s = PanelPart("Row_" + Array.IndexOf(new[] { "height", "weight", "muscle" }, kv[0]) + "/Slider_" + Array.IndexOf(new[] { "height", "weight", "muscle" }, kv[0]))?.GetComponent<Slider>();
+                int row = Array.IndexOf(new[] { "height", "weight", "muscle" }, kv[0]);
+                Slider s = Panel()?.Find("Row_" + row + "/Slider_" + row).GetComponent<Slider>();
                 if (s == null || !s.gameObject.activeInHierarchy) { Console.WriteLine("  no " + kv[0] + " slider on screen"); return true; }
                 s.value = float.Parse(arg, CultureInfo.InvariantCulture);
                 return true;
-            case "reset": PanelPart("ResetButton")?.GetComponent<Button>().Click(); return true;
+            case "reset": Panel()?.Find("ResetButton").GetComponent<Button>().Click(); return true;
             case "cancel": case "apply": GameButton(kv[0] == "cancel" ? "Cancel" : "Apply").Click(); return true;
             case "open": _screen.Show(); return true;
             case "lang": Localization.instance.SetLanguage(arg); return true;
@@ -72,15 +73,11 @@ internal static class Program
 
     private static Button GameButton(string name) => _screen.GetComponentsInChildren<Button>(true).First(b => b.name == name);
 
-    private static Transform PanelPart(string path)
-    {
-        Transform panel = _screen.m_rootPanel.transform.Find("ValheimPlayerScaling_Panel");
-        return panel != null ? panel.Find(path) : null;
-    }
+    private static Transform Panel() => _screen.m_rootPanel.transform.Find("ValheimPlayerScaling_Panel");
 
     private static void Print()
     {
-        Transform panel = _screen.m_rootPanel.transform.Find("ValheimPlayerScaling_Panel");
+        Transform panel = Panel();
         if (panel == null) Console.WriteLine("  panel: none");
         else
         {
@@ -93,11 +90,9 @@ internal static class Program
         }
         Console.WriteLine("  local: data '" + (_local.m_customData.TryGetValue("ValheimPlayerScaling", out string d) ? d : "") + "'" + Body(_local));
         Console.WriteLine("  other: zdo   '" + _other.GetComponent<ZNetView>().GetZDO().GetString("ValheimPlayerScaling_Data", "") + "'" + Body(_other));
-        foreach (Component race in _local.GetComponents<Component>().Where(c => c.GetType().Name == "RaceBodyShape"))
-        {
-            object shape = race.GetType().GetField("Shape").GetValue(race);
+        RacePlugin.RaceShape shape = _local.GetComponent<RacePlugin.RaceBodyShape>()?.Shape;
+        if (shape != null)
             Console.WriteLine("  race shape: " + string.Join(" ", shape.GetType().GetFields().Select(f => f.Name + "=" + F((float)f.GetValue(shape)))));
-        }
         Ragdoll ragdoll = UnityEngine.Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None).FirstOrDefault();
         if (ragdoll != null)
         {

@@ -63,31 +63,22 @@ public class VisEquipment : MonoBehaviour
     // Each returns whether the piece changed: a hash other than the current one replaces the piece.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool SetChestEquipped(int hash)
-    {
-        if (m_currentChestItemHash == hash) return false;
-        m_currentChestItemHash = hash;
-        Remove(ref m_chestItemInstance);
-        if (hash != 0) m_chestItemInstance = AttachArmor(m_chestItem, BodyKit.Chest);
-        return true;
-    }
+        => Equip(ref m_currentChestItemHash, ref m_chestItemInstance, hash, () => AttachArmor(m_chestItem, BodyKit.Chest));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool SetHelmetEquipped(int hash)
-    {
-        if (m_currentHelmetItemHash == hash) return false;
-        m_currentHelmetItemHash = hash;
-        Remove(ref m_helmetItemInstance);
-        if (hash != 0) m_helmetItemInstance = AttachArmor(m_helmetItem, BodyKit.Helmet);
-        return true;
-    }
+        => Equip(ref m_currentHelmetItemHash, ref m_helmetItemInstance, hash, () => AttachArmor(m_helmetItem, BodyKit.Helmet));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool SetShoulderEquipped(int hash)
+        => Equip(ref m_currentShoulderItemHash, ref m_shoulderItemInstance, hash, () => AttachCape(m_shoulderItem));
+
+    private bool Equip(ref int current, ref GameObject instance, int hash, Func<GameObject> attach)
     {
-        if (m_currentShoulderItemHash == hash) return false;
-        m_currentShoulderItemHash = hash;
-        Remove(ref m_shoulderItemInstance);
-        if (hash != 0) m_shoulderItemInstance = AttachCape(m_shoulderItem);
+        if (current == hash) return false;
+        current = hash;
+        Remove(ref instance);
+        if (hash != 0) instance = attach();
         return true;
     }
 
