@@ -40,6 +40,10 @@ internal class BodyShaper : MonoBehaviour
     private VisEquipment _vis;
     private SkinnedMeshRenderer _body;
     private Rig _rig;
+    /// <summary>
+    /// Body mesh of the last rig build, kept even when the build failed so it isn't retried.
+    /// </summary>
+    private Mesh _source;
     private Offset _hips;
     private float _timer;
     /// <summary>
@@ -129,15 +133,15 @@ internal class BodyShaper : MonoBehaviour
     private bool EnsureRig()
     {
         // Runs every frame. The rig is rebuilt only when the body shows a mesh that is not ours
-        // and differs from the rig's source. Any original mesh showing up marks the shaper dirty,
-        // so the shape is reapplied.
+        // and differs from the last build's source, failed builds included. Any original mesh
+        // showing up marks the shaper dirty, so the shape is reapplied.
         if (Shape == null || _vis == null) return false;
         _body = BodyModel.GetValue(_vis) as SkinnedMeshRenderer;
         if (_body == null) return false;
         var mesh = _body.sharedMesh;
         if (mesh != null && !Made.Contains(mesh))
         {
-            if (_rig == null || _rig.Source != mesh)
+            if (_source != mesh)
             {
                 // Other renderers go back to their original meshes. The body is skipped because
                 // its current mesh is already the new original.
@@ -148,6 +152,7 @@ internal class BodyShaper : MonoBehaviour
                 // Must run before BuildOffsets: it clears _offsets and _hips, which BuildOffsets
                 // only appends to.
                 RestoreBones();
+                _source = mesh;
                 _rig = BuildRig(_body, mesh);
                 BuildOffsets();
                 if (_rig != null && !Shape.Neutral) ReattachCape();
@@ -531,7 +536,7 @@ internal class BodyShaper : MonoBehaviour
         if (hasN) outM.normals = outN;
         outM.bindposes = binds2;
         // a malha mudou de forma: as tangentes originais não batem mais
-        if (!still && m.tangents != null && m.tangents.Length == v.Length)
+        if (m.tangents != null && m.tangents.Length == v.Length)
             outM.RecalculateTangents();
         outM.RecalculateBounds();
         return outM;

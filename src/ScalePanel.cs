@@ -215,15 +215,6 @@ namespace ValheimPlayerScaling
             string[] labels = { Loc.T("height"), Loc.T("weight"), Loc.T("muscle") };
             float[] vals = { _values.Height, _values.Weight, _values.Muscle };
 
-            // As faixas seguem a sessão (vêm do config do usuário).
-            if (ui.Sliders[0] != null)
-            {
-                // The height range always includes 1. For example, a configured min of 1.05 and
-                // max of 1.2 gives a slider range of 1 to 1.2.
-                ui.Sliders[0].minValue = Mathf.Min(Plugin.CfgMinHeight.Value, 1f);
-                ui.Sliders[0].maxValue = Mathf.Max(Plugin.CfgMaxHeight.Value, 1f);
-            }
-
             // Linhas aparecem conforme o que tá ligado em config (altura separada de corpo):
             // as visíveis empilham de cima pra baixo e o painel se ajusta ao que sobrou.
             ui.Layout = LayoutNow;
@@ -249,6 +240,15 @@ namespace ValheimPlayerScaling
             _syncing = true;
             try
             {
+                // As faixas seguem a sessão (vêm do config do usuário). A range change that clamps
+                // the value fires onValueChanged, so it is written while muted too.
+                if (ui.Sliders[0] != null)
+                {
+                    // The height range always includes 1. For example, a configured min of 1.05 and
+                    // max of 1.2 gives a slider range of 1 to 1.2.
+                    ui.Sliders[0].minValue = Mathf.Min(Plugin.CfgMinHeight.Value, 1f);
+                    ui.Sliders[0].maxValue = Mathf.Max(Plugin.CfgMaxHeight.Value, 1f);
+                }
                 for (int i = 0; i < 3; i++)
                 {
                     if (ui.Labels[i] != null) ui.Labels[i].text = labels[i];

@@ -37,6 +37,9 @@ namespace ValheimPlayerScaling.Tests
             VisEquipment vis = p.GetComponent<VisEquipment>();
             vis.SetChestItem("chest");
             vis.SetHelmetItem("helmet");
+            Mesh withTangents = UnityEngine.Object.Instantiate(vis.m_bodyModel.sharedMesh);
+            withTangents.RecalculateTangents();
+            vis.m_bodyModel.sharedMesh = vis.m_models[0].m_mesh = withTangents;
             Engine.Step(2);
             Mesh body = vis.m_bodyModel.sharedMesh, chest = Item(p, "chest").sharedMesh, helmet = Item(p, "helmet").sharedMesh;
             Vector3[] bodyVertices = body.vertices;
@@ -49,6 +52,7 @@ namespace ValheimPlayerScaling.Tests
 
             Assert.EndsWith("_VPS_Shape", vis.m_bodyModel.sharedMesh.name);
             Assert.Equal(bodyVertices, body.vertices);
+            Assert.NotEqual(body.tangents, vis.m_bodyModel.sharedMesh.tangents);
             Assert.Same(vis.m_bodyModel.sharedMesh, vis.m_models[0].m_mesh);
             Assert.True(Waist(vis.m_bodyModel) > waist * 1.2f);
             Assert.True(Vector3.Distance(arm.localPosition, armRest) > 0.005f);
@@ -119,8 +123,16 @@ namespace ValheimPlayerScaling.Tests
             Mesh closed = UnityEngine.Object.Instantiate(body.sharedMesh);
             closed.UploadMeshData(true);
             body.sharedMesh = q.GetComponent<VisEquipment>().m_models[0].m_mesh = closed;
-            Shape(q, "1|1|0.5|0");
+            log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                Shape(q, "1|1|0.5|0");
+                Engine.Step(3);
+            }
+            finally { Console.SetOut(console); }
             Assert.Same(closed, body.sharedMesh);
+            Assert.Single(log.ToString().Split('\n'), l => l.Contains("não é legível"));
         }
 
         // Bones the body lacks ride as extras on their nearest body ancestor; more than a quarter of them, or
