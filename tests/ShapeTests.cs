@@ -29,6 +29,17 @@ namespace ValheimPlayerScaling.Tests
             Engine.Step(1);
         }
 
+        // The console lines the plugin writes while run runs.
+        private static string[] Logged(Action run)
+        {
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try { run(); }
+            finally { Console.SetOut(console); }
+            return log.ToString().Split('\n');
+        }
+
         [Fact]
         public void WeightAndMuscleReshapeBodyAndArmourButNotTheHelmetAndNeutralRestoresAll()
         {
@@ -104,35 +115,20 @@ namespace ValheimPlayerScaling.Tests
             Mesh odd = UnityEngine.Object.Instantiate(chest.sharedMesh);
             odd.bindposes = odd.bindposes.Skip(1).ToArray();
             chest.sharedMesh = odd;
-            StringWriter log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                Shape(p, "1|1|0.5|0");
-                Shape(p, "1|1|0.6|0");
-            }
-            finally { Console.SetOut(console); }
+            string[] log = Logged(() => { Shape(p, "1|1|0.5|0"); Shape(p, "1|1|0.6|0"); });
 
             Assert.Same(odd, chest.sharedMesh);
             Assert.EndsWith("_VPS_Shape", vis.m_bodyModel.sharedMesh.name);
-            Assert.Single(log.ToString().Split('\n'), l => l.Contains("poses de osso"));
+            Assert.Single(log, l => l.Contains("poses de osso"));
 
             Player q = Player.SpawnLocal();
             SkinnedMeshRenderer body = q.GetComponent<VisEquipment>().m_bodyModel;
             Mesh closed = UnityEngine.Object.Instantiate(body.sharedMesh);
             closed.UploadMeshData(true);
             body.sharedMesh = q.GetComponent<VisEquipment>().m_models[0].m_mesh = closed;
-            log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                Shape(q, "1|1|0.5|0");
-                Engine.Step(3);
-            }
-            finally { Console.SetOut(console); }
+            log = Logged(() => { Shape(q, "1|1|0.5|0"); Engine.Step(3); });
             Assert.Same(closed, body.sharedMesh);
-            Assert.Single(log.ToString().Split('\n'), l => l.Contains("não é legível"));
+            Assert.Single(log, l => l.Contains("não é legível"));
         }
 
         // Bones the body lacks ride as extras on their nearest body ancestor; more than a quarter of them, or
