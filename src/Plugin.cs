@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using ValheimPlayerScaling;
 
 namespace ValheimPlayerScaling
 {
