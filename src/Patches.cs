@@ -122,7 +122,7 @@ namespace ValheimPlayerScaling
                 // só grava se o ragdoll tiver um ZDO válido
                 ZNetView zn = ragdoll.GetComponent<ZNetView>();
                 if (zn != null && zn.IsValid() && zn.GetZDO() != null)
-                    zn.GetZDO().Set("ValheimPlayerScaling_Data", data);
+                    zn.GetZDO().Set(ScaleValues.ZdoKey, data);
                 // Ragdoll.Awake may already have added ScaleBody before the data was written;
                 // MarkDirty makes it read again right away.
                 AddToRagdoll(ragdoll);

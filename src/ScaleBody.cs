@@ -76,13 +76,13 @@ namespace ValheimPlayerScaling
             if (_player == null)
             {
                 // ragdoll: lê o que foi gravado no ZDO dele
-                return HasZdo ? ScaleValues.Parse(_nview.GetZDO().GetString("ValheimPlayerScaling_Data", "")) : ScaleValues.Default;
+                return HasZdo ? ScaleValues.Parse(_nview.GetZDO().GetString(ScaleValues.ZdoKey, "")) : ScaleValues.Default;
             }
             // With no ZDO, or as the owner, read the local player's data. Everyone else reads what
             // the owner published.
             if (!HasZdo || _nview.IsOwner())
                 return ScaleValues.Parse(ScaleValues.GetPlayerData(_player));
-            return ScaleValues.Parse(_nview.GetZDO().GetString("ValheimPlayerScaling_Data", ""));
+            return ScaleValues.Parse(_nview.GetZDO().GetString(ScaleValues.ZdoKey, ""));
         }
 
         // o dono publica os dados dele no ZDO pros outros clientes verem (não enquanto edita)
@@ -94,7 +94,7 @@ namespace ValheimPlayerScaling
             string data = ScaleValues.GetPlayerData(_player);
             ZDO z = _nview.GetZDO();
             // Compare first so unchanged data isn't set again every 0.5s.
-            if (z.GetString("ValheimPlayerScaling_Data", "") != data) z.Set("ValheimPlayerScaling_Data", data);
+            if (z.GetString(ScaleValues.ZdoKey, "") != data) z.Set(ScaleValues.ZdoKey, data);
         }
 
         // HEIGHT SCALE ================================================
