@@ -524,9 +524,9 @@ internal class BodyShaper : MonoBehaviour
         if (hasN) BendNormals(before, outV, tris, outN); // tris = MESMOS índices antes e depois
 
         // bind NOVO por osso do rig; osso extra guarda o deslocamento invertido no bindpose
-        var binds2 = new Matrix4x4[binds.Length];
+        var newBinds = new Matrix4x4[binds.Length];
         for (var i = 0; i < binds.Length; i++)
-            binds2[i] = extra[i] ? binds[i] * Matrix4x4.Translate(-_rig.D[map[i]])
+            newBinds[i] = extra[i] ? binds[i] * Matrix4x4.Translate(-_rig.D[map[i]])
                                  : _rig.BindNew[map[i]];
 
         // A copy, so the game's mesh is never edited.
@@ -534,7 +534,7 @@ internal class BodyShaper : MonoBehaviour
         outM.name = m.name + "_VPS_Shape";
         outM.vertices = outV;
         if (hasN) outM.normals = outN;
-        outM.bindposes = binds2;
+        outM.bindposes = newBinds;
         // a malha mudou de forma: as tangentes originais não batem mais
         if (m.tangents != null && m.tangents.Length == v.Length)
             outM.RecalculateTangents();
@@ -728,7 +728,7 @@ internal class BodyShaper : MonoBehaviour
     /// Joints, directions and heights are in the body mesh's bind space. Returns null on an
     /// unreadable mesh, a bind pose count mismatch or a missing required bone.
     /// </summary>
-    private BodyShaper.Rig BuildRig(SkinnedMeshRenderer body, Mesh src)
+    private Rig BuildRig(SkinnedMeshRenderer body, Mesh src)
     {
         // Sem vértice legível não há o que deformar.
         if (!src.isReadable) { Plugin.Log.LogWarning("[Corpo] malha do corpo não é legível"); return null; }
@@ -859,19 +859,19 @@ internal class BodyShaper : MonoBehaviour
         // quanto a base do corpo desce (ou sobe) com a forma, e onde fica o chão do corpo
         var pts = src.vertices;
         var wts = src.boneWeights;
-        var skinMinU = float.MaxValue; var minU = float.MaxValue;
+        var minBefore = float.MaxValue; var minAfter = float.MaxValue;
         for (var i = 0; i < pts.Length; i++)
         {
             var bw = wts[i];
-            var after2 = (Map(bw.boneIndex0, pts[i]) * bw.weight0 + Map(bw.boneIndex1, pts[i]) * bw.weight1
+            var after = (Map(bw.boneIndex0, pts[i]) * bw.weight0 + Map(bw.boneIndex1, pts[i]) * bw.weight1
                         + Map(bw.boneIndex2, pts[i]) * bw.weight2 + Map(bw.boneIndex3, pts[i]) * bw.weight3)
                         / Mathf.Max(bw.weight0 + bw.weight1 + bw.weight2 + bw.weight3, 1e-5f);
-            skinMinU = Mathf.Min(skinMinU, Vector3.Dot(pts[i], g.Up));
-            minU = Mathf.Min(minU, Vector3.Dot(after2, g.Up));
+            minBefore = Mathf.Min(minBefore, Vector3.Dot(pts[i], g.Up));
+            minAfter = Mathf.Min(minAfter, Vector3.Dot(after, g.Up));
         }
         // Measured along Up. Example: lowest point at 0 before and −0.03 after gives Drop −0.03.
-        g.Drop = minU - skinMinU; // < 0: o corpo encolheu (a base desce)
-        g.Floor = skinMinU - Vector3.Dot(g.Center, g.Up); // até onde o corpo desce
+        g.Drop = minAfter - minBefore; // < 0: o corpo encolheu (a base desce)
+        g.Floor = minBefore - Vector3.Dot(g.Center, g.Up); // até onde o corpo desce
         return g;
     }
 
@@ -1062,17 +1062,16 @@ internal class BodyShaper : MonoBehaviour
             // With a neutral shape only the body is deformed.
             if (r != _body && Shape.Neutral) continue;
             if (r != _body && UnderCloth(r)) continue; // item com pano do Magica: segue pelos proxies
-            var mm = MapBones(r.bones, out var mp, out var me);
-            if (!mm) continue;
+            if (!MapBones(r.bones, out var map, out var extra)) continue;
             var anyExtra = false;
-            foreach (var e in me) anyExtra |= e;
+            foreach (var e in extra) anyExtra |= e;
             var isCape = cloth != null | anyExtra;
             // The key combines the original mesh, body source, shape and cape flag. A failed
             // deform is cached as null and not retried until trimmed.
             var key = orig.GetInstanceID() + "|" + _rig.Source.GetInstanceID() + "|" + Shape.Key + (isCape ? "|capa" : "");
             if (!Cache.TryGetValue(key, out var mesh))
             {
-                mesh = Deform(orig, isCape, mp, me);
+                mesh = Deform(orig, isCape, map, extra);
                 Cache[key] = mesh;
                 if (mesh != null) { Made.Add(mesh); made = true; }
             }
@@ -1167,10 +1166,10 @@ internal class BodyShaper : MonoBehaviour
     {
         var g = _rig;
         var sh = Shape;
-        var lat = p - g.Center;
-        var x = Vector3.Dot(lat, g.Lat);
-        var z = Vector3.Dot(lat, g.Fwd);
-        var h = Vector3.Dot(lat, g.Up);
+        var rel = p - g.Center;
+        var x = Vector3.Dot(rel, g.Lat);
+        var z = Vector3.Dot(rel, g.Fwd);
+        var h = Vector3.Dot(rel, g.Up);
         var k = g.KeyH;
         var sx = Profile(h, k, sh.Hips, sh.Hips, sh.Waist, sh.Waist, (sh.Waist + sh.Chest) * 0.5f, sh.Chest, 1f, 1f);
         var sz = Profile(h, k, sh.FrontLow, sh.FrontHips, (1f + sh.Belly) * 0.5f, sh.Belly, (sh.Belly + sh.ChestFront) * 0.5f, sh.ChestFront, 1f, 1f);
@@ -1180,15 +1179,15 @@ internal class BodyShaper : MonoBehaviour
         var damp = hasN ? 0.4f : 1f;
         var r = p + g.Lat * (x * (sx - 1) * damp) + g.Fwd * (z * ((z > 0 ? sz : bk) - 1) * damp);
 
-        var drag = 0f; var dragF = 0f;
+        var normalLat = 0f; var normalFwd = 0f;
         if (hasN)
         {
-            drag = Vector3.Dot(n, g.Lat);
-            dragF = Vector3.Dot(n, g.Fwd);
+            normalLat = Vector3.Dot(n, g.Lat);
+            normalFwd = Vector3.Dot(n, g.Fwd);
             HalfSize(h, out var hw, out var hf, out var hb);
-            var side = dragF > 0 ? hf : hb;
-            var kk = dragF > 0 ? sz : bk;
-            r += (g.Lat * (drag * (sx - 1) * hw) + g.Fwd * (dragF * (kk - 1) * side)) * 0.6f;
+            var side = normalFwd > 0 ? hf : hb;
+            var depthScale = normalFwd > 0 ? sz : bk;
+            r += (g.Lat * (normalLat * (sx - 1) * hw) + g.Fwd * (normalFwd * (depthScale - 1) * side)) * 0.6f;
         }
         // barriga saliente: empurra pra frente numa faixa de altura em volta da cintura
         if (sh.BellyOut > 0)
@@ -1199,12 +1198,12 @@ internal class BodyShaper : MonoBehaviour
             var den = Mathf.Max(k[4] - k[1], 1e-4f) * 0.6f;
             var bv = (h - k[3]) / den;
             var cv = x / (0.75f * g.Round);
-            var fuse = Mathf.SmoothStep(0f, 1f, (z + 0.2f * g.Round) / (0.8f * g.Round)); // só na frente
-            var m = sh.BellyOut * g.Round * Mathf.Exp(-bv * bv) * Mathf.Exp(-cv * cv) * fuse;
+            var front = Mathf.SmoothStep(0f, 1f, (z + 0.2f * g.Round) / (0.8f * g.Round)); // só na frente
+            var m = sh.BellyOut * g.Round * Mathf.Exp(-bv * bv) * Mathf.Exp(-cv * cv) * front;
             var nn = g.Fwd; // frente pura quando falta a normal
             if (hasN)
             {
-                var dir = g.Lat * drag + g.Fwd * Mathf.Max(dragF, 0f);
+                var dir = g.Lat * normalLat + g.Fwd * Mathf.Max(normalFwd, 0f);
                 if (dir.sqrMagnitude > 1e-6f) nn = (g.Fwd * 0.6f + dir.normalized * 0.4f).normalized;
             }
             r += nn * m;
