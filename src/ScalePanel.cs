@@ -562,8 +562,8 @@ namespace ValheimPlayerScaling
         private static Button FindVanillaButton(PlayerCustomizaton pc)
         {
             // The Cancel button is preferred; Apply is used only when no Cancel is found.
-            Button cancel = FindButton(pc, "OnCancel") ?? FindButton(pc, "OnApply");
-            if (cancel != null) return cancel;
+            Button button = FindButton(pc, "OnCancel") ?? FindButton(pc, "OnApply");
+            if (button != null) return button;
 
             // Fallback: qualquer botão do jogo fora do painel, com sprite, texto e tamanho de botão.
             Canvas anyCanvas = pc.GetComponentInParent<Canvas>();
@@ -669,8 +669,8 @@ namespace ValheimPlayerScaling
 
             // Screen point to world point in the parent's plane. If the conversion fails, the
             // previous position stays.
-            if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parent, anchor, cam, out Vector3 w))
-                root.position = w;
+            if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parent, anchor, cam, out Vector3 world))
+                root.position = world;
 
             // última palavra: se a borda de cima/baixo passar da margem, empurra cravado na margem.
             if (TryGetScreenRect(root, out Rect d))
@@ -683,8 +683,8 @@ namespace ValheimPlayerScaling
                 // Shifts under half a pixel are ignored. The shift is applied to the anchor, so x
                 // stays unchanged.
                 if (Mathf.Abs(dy) > 0.5f && RectTransformUtility.ScreenPointToWorldPointInRectangle(
-                    parent, anchor + new Vector2(0f, dy), cam, out Vector3 w2))
-                    root.position = w2;
+                    parent, anchor + new Vector2(0f, dy), cam, out Vector3 shifted))
+                    root.position = shifted;
             }
         }
 
